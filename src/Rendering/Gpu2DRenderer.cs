@@ -8,6 +8,10 @@
  */
 using System.Drawing;
 using OpenTK.Graphics.OpenGL4;
+using Color = System.Drawing.Color;
+using FontFamily = System.Drawing.FontFamily;
+using FontStyle = System.Drawing.FontStyle;
+using Size = System.Drawing.Size;
 
 namespace MiKara.Rendering;
 

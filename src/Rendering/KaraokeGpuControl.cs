@@ -13,6 +13,8 @@ using System.Diagnostics;
 using System.Drawing;
 using MiKara.Models;
 
+using Color = System.Drawing.Color;
+using FontStyle = System.Drawing.FontStyle;
 using OpenTKControl = OpenTK.Wpf.GLWpfControl;
 
 namespace MiKara.Rendering;
@@ -86,7 +88,7 @@ public sealed class KaraokeGpuControl : IDisposable
     /// A null project is replaced by an empty one, so the screen shows the "no timestamps" message
     /// instead of failing.
     /// </summary>
-    public void SetProject(KaraokeProject project, bool textSettingsChanged = false)
+    public void SetProject(KaraokeProject project, bool fastRestart = false)
     {
         if (project is null)
         {
@@ -101,7 +103,7 @@ public sealed class KaraokeGpuControl : IDisposable
         {
             _displayLinePositionInitialized = false;
         }
-        if (textSettingsChanged)
+        if (fastRestart)
         {
             _clearTextCache = true;
         }

@@ -18,6 +18,7 @@ using MiKara.Models;
 using OpenTK.Wpf;
 using Point = System.Windows.Point;
 using FontStyle = System.Drawing.FontStyle;
+using Color = System.Drawing.Color;
 
 namespace MiKara.Rendering;
 

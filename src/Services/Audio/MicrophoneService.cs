@@ -148,7 +148,7 @@ public sealed class MicrophoneService : IDisposable
     /// <summary>
     /// The returned numbers are the indexes 0 to DeviceCount-1 that Start accepts.
     /// </summary>
-    public static IReadOnlyList<(int Number, string Name, int Channels)> GetInputDevices()
+    public static IReadOnlyList<(int DeviceNumber, string ProductName, int Channels)> GetInputDevices()
     {
         var result = new List<(int, string, int)>();
         for (var i = 0; i < WaveInEvent.DeviceCount; i++)
