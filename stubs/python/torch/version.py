@@ -1,2 +1,2 @@
-"""Stand-in for torch.version of a CPU build: no CUDA version."""
+"""Stand-in for torch.version: the CUDA version the build was made for, None for a CPU build."""
 cuda = None
