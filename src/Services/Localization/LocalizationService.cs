@@ -142,6 +142,7 @@ public static class LocalizationService
         ("Versuche PyTorch", "Trying PyTorch"),
         ("PyTorch-CUDA aktiv", "PyTorch CUDA active"),
         ("Whisper-Modell", "Whisper model"),
+        ("kbps erzeugt …", "kbps …"),
         ("Für die MiKara-CUDA-Umgebung wurde kein verwendbares Python 3 gefunden.", "No usable Python 3 installation was found for the MiKara CUDA environment."),
         ("Die private MiKara-Python-Umgebung konnte nicht erstellt werden.", "The private MiKara Python environment could not be created."),
         ("pip konnte in der privaten MiKara-Umgebung nicht aktualisiert werden.", "pip could not be updated in the private MiKara environment."),

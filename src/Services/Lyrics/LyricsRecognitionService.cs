@@ -254,8 +254,6 @@ with open(out_path, "w", encoding="utf-8") as handle:
                 runEnd++;
             var from = i > 0 ? words[i - 1].EndMs : spanStart;
             var to = runEnd < words.Count ? words[runEnd].StartMs : spanEnd;
-            if (i > 0 && runEnd == words.Count)
-                to = Math.Max(from, spanEnd);
             var slot = Math.Max(0, to - from) / (runEnd - i);
             for (var k = i; k < runEnd; k++)
             {
