@@ -65,8 +65,8 @@ public sealed class KfnImporter
             for (var i = 0; i < count; i++)
             {
                 var name = Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32()));
-                if (string.IsNullOrWhiteSpace(name) || name != Path.GetFileName(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-                    || name.Contains('/') || name.Contains('\\') || name == "." || name == "..")
+                if (string.IsNullOrWhiteSpace(name) || name is "." or ".." || name.IndexOfAny(new[] { '/', '\\' }) >= 0
+                    || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 {
                     throw new InvalidDataException("Ungültiger Dateiname in der KFN-Dateitabelle.");
                 }
@@ -76,18 +76,19 @@ public sealed class KfnImporter
             var dataStart = reader.Position;
             textFields.TryGetValue("FLID", out var key);
             byte[] ReadEntry(KfnEntry entry) => ExtractEntry(data, dataStart, entry, key);
+            string HeaderText(string tag) => DecodeText(textFields.GetValueOrDefault(tag) ?? Array.Empty<byte>());
 
             var iniEntry = entries.FirstOrDefault(e => string.Equals(e.Name, "Song.ini", StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidDataException("Song.ini wurde im KFN-Container nicht gefunden.");
             var ini = ParseIni(DecodeText(ReadEntry(iniEntry)));
-            var sourceName = SourceFileName(Lookup(ini, "General", "Source") ?? DecodeText(textFields.GetValueOrDefault("SORC") ?? Array.Empty<byte>()));
+            var sourceName = SourceFileName(Lookup(ini, "General", "Source") ?? HeaderText("SORC"));
             var musicEntry = entries.FirstOrDefault(e => e.Type == MusicFileType && string.Equals(e.Name, sourceName, StringComparison.OrdinalIgnoreCase))
                 ?? entries.FirstOrDefault(e => e.Type == MusicFileType);
 
             var project = new KaraokeProject
             {
-                Title = FirstNonBlank(DecodeText(textFields.GetValueOrDefault("TITL") ?? Array.Empty<byte>()), Lookup(ini, "General", "Title"), Path.GetFileNameWithoutExtension(path)),
-                Artist = FirstNonBlank(DecodeText(textFields.GetValueOrDefault("ARTS") ?? Array.Empty<byte>()), Lookup(ini, "General", "Artist"), string.Empty),
+                Title = FirstNonBlank(HeaderText("TITL"), Lookup(ini, "General", "Title"), Path.GetFileNameWithoutExtension(path)),
+                Artist = FirstNonBlank(HeaderText("ARTS"), Lookup(ini, "General", "Artist"), string.Empty),
                 SourcePath = path,
                 Lines = BuildLines(ini, warnings)
             };
@@ -212,10 +213,7 @@ public sealed class KfnImporter
     /// "1,I,song.mp3" names song.mp3: the part after the last comma.
     /// </summary>
     private static string SourceFileName(string source)
-    {
-        var name = source.Split(',').Last().Trim();
-        return Path.GetFileName(name.Replace('\\', '/').Split('/').Last());
-    }
+        => source.Split(',').Last().Trim().Replace('\\', '/').Split('/').Last();
 
     private static Dictionary<string, Dictionary<string, string>> ParseIni(string text)
     {
