@@ -1,7 +1,8 @@
 /*
  * Stand-in for OpenTK 4 and OpenTK.GLWpfControl, which the package registry does not serve. It is
  * a plain WPF element, not a renderer: it raises Render once per WPF frame while it has a size and
- * reports its framebuffer size from its size and DPI. The GL calls draw nothing; Gen and Create calls hand
+ * reports its framebuffer size from its size and DPI. Like the real control, whose frame image covers
+ * its whole area, it fills that area (transparently) so that WPF routes mouse input to the views. The GL calls draw nothing; Gen and Create calls hand
  * out new handles and status queries report success, so the project's rendering code runs through.
  * Only the members that src/Rendering and MainWindow call are here.
  */
@@ -75,6 +76,12 @@ namespace OpenTK.Wpf
             var delta = _lastFrame == TimeSpan.MinValue ? TimeSpan.Zero : now - _lastFrame;
             _lastFrame = now;
             Render?.Invoke(delta);
+        }
+
+        /// <summary>WPF hit-tests only what an element draws; a transparent fill lets input reach the views.</summary>
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         }
 
         public void Dispose()
