@@ -87,7 +87,8 @@ with open(out_path, "w", encoding="utf-8") as handle:
                     scan.PythonPath,
                     new[] { scriptPath, outputPath, vocalPath, model, scan.CudaAvailable ? "cuda" : "cpu", promptPath },
                     line => progress?.Report(line),
-                    token);
+                    token,
+                    new MediaToolService().ToolsFirstOnPath());
             }
             catch (Win32Exception)
             {

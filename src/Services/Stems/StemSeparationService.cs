@@ -179,7 +179,8 @@ print("MIKARA_PROBE " + json.dumps(r))
             scan.PythonPath,
             new[] { "-m", "demucs", "--two-stems", "vocals", "-n", "htdemucs", "-d", device, "-o", workDir, analysisWav },
             line => progress?.Report(line),
-            token);
+            token,
+            media.ToolsFirstOnPath());
         if (run.ExitCode != 0)
             throw new InvalidOperationException(MediaToolService.WithDetails("Demucs-Trennung fehlgeschlagen.", run.Output));
 
