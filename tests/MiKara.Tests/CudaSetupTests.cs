@@ -2,7 +2,9 @@
  * Job 17's setup path on stand-ins: nvidia-smi from stubs/bin answers like a driver, pip reads the
  * wheels that stubs/make_wheels.py packs (PIP_NO_INDEX, PIP_FIND_LINKS), and the Python on PATH is a
  * venv of the test's own with the CPU build of torch, so that the startup scan finds the driver but
- * only CPU PyTorch; the setup then runs for real against the wheels. These tests change the process environment, so they run alone.
+ * only CPU PyTorch; the setup then runs for real against the wheels. Without the driver, every
+ * CUDA attempt fails and is replaced by the next. These tests change the process environment, so
+ * they run alone.
  */
 using MiKara.Services.Lyrics;
 using MiKara.Services.Stems;
@@ -58,6 +60,26 @@ public class CudaSetupTests
         var lyrics = await new LyricsRecognitionService().RecognizeAsync(separated.VocalPath, null, null, CancellationToken.None);
         Assert.True(lyrics.UsedCuda);
         Assert.Single(lyrics.Lines);
+    }
+
+    [Fact]
+    public async Task WithoutCudaEachIndexInstallsAfreshAndTheLastBuildStays()
+    {
+        var root = TestEnvironment.NewTempDirectory("nocuda");
+        var wheels = Path.Combine(root, "wheels");
+        var dataHome = Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
+        using var environment = new ScopedEnvironment(("PYTHONPATH", null), ("PIP_NO_INDEX", "1"), ("PIP_FIND_LINKS", wheels), ("XDG_DATA_HOME", dataHome));
+        await RunChecked("python3", Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "make_wheels.py"), wheels);
+
+        // No nvidia-smi on PATH: the CUDA build installs from every index but never reports CUDA.
+        var messages = new List<string>();
+        var setup = await new StemSeparationService().PreparePrivateCudaEnvironmentAsync(new SyncProgress(messages), CancellationToken.None);
+
+        // A build left in place would satisfy every later index, which then installs nothing.
+        Assert.Equal(5, messages.Count(m => m.StartsWith("Successfully installed torch-2.5.1+cu128")));
+        Assert.False(setup.CudaAvailable);
+        Assert.Equal("2.5.1+cu128", setup.TorchVersion);
+        Assert.StartsWith(Path.Combine(dataHome, "MiKara"), setup.PythonPath);
     }
 
     [Fact]

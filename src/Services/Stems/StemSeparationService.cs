@@ -98,7 +98,9 @@ print("MIKARA_PROBE " + json.dumps(r))
 
     /// <summary>
     /// Makes (or reuses) the private venv, upgrades pip, installs PyTorch CUDA builds in turn until
-    /// one reports CUDA, then Demucs and SoundFile, and scans again for the result.
+    /// one reports CUDA, then Demucs and SoundFile, and scans again for the result. torch and
+    /// torchaudio stay below 2.9: from 2.9 on torchaudio saves through TorchCodec, which Demucs's
+    /// torchaudio.save does not bring.
     /// </summary>
     public async Task<CudaScanResult> PreparePrivateCudaEnvironmentAsync(IProgress<string>? progress, CancellationToken token)
     {
@@ -134,7 +136,7 @@ print("MIKARA_PROBE " + json.dumps(r))
         foreach (var index in TorchCudaIndexes)
         {
             progress?.Report($"CUDA-Setup: Versuche PyTorch {index} …");
-            if (!await RunPipAsync(python, new[] { "install", "--upgrade", "torch", "torchaudio", "--index-url", $"https://download.pytorch.org/whl/{index}" }, progress, token))
+            if (!await RunPipAsync(python, new[] { "install", "--upgrade", "torch<2.9", "torchaudio<2.9", "--index-url", $"https://download.pytorch.org/whl/{index}" }, progress, token))
                 continue;
             var probe = await ProbeAsync(python, token);
             if (probe?.Cuda == true)
@@ -142,6 +144,10 @@ print("MIKARA_PROBE " + json.dumps(r))
                 progress?.Report($"CUDA-Setup: PyTorch-CUDA aktiv ({index}).");
                 break;
             }
+            // pip --upgrade keeps a newer local build such as +cu128 over the next index's +cu126, so
+            // the build goes first; the last one stays, so that Demucs does not pull in unpinned torch.
+            if (index != TorchCudaIndexes[^1])
+                await RunPipAsync(python, new[] { "uninstall", "-y", "torch", "torchaudio" }, progress, token);
         }
 
         progress?.Report("CUDA-Setup: Installiere Demucs + SoundFile in der privaten Umgebung …");
