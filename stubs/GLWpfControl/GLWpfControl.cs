@@ -2,8 +2,9 @@
  * Stand-in for OpenTK 4 and OpenTK.GLWpfControl, which the package registry does not serve. It is
  * a plain WPF element, not a renderer: it raises Render once per WPF frame while it has a size and
  * reports its framebuffer size from its size and DPI. Like the real control, whose frame image covers
- * its whole area, it fills that area (transparently) so that WPF routes mouse input to the views. The GL calls draw nothing; Gen and Create calls hand
- * out new handles and status queries report success, so the project's rendering code runs through.
+ * its whole area, it fills that area (transparently) so that WPF routes mouse input to the views.
+ * The GL calls draw nothing; Gen and Create calls hand out new handles and status queries report
+ * success, so the project's rendering code runs through.
  * Only the members that src/Rendering and MainWindow call are here.
  */
 using System.Windows;
