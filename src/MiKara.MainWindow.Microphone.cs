@@ -50,8 +50,6 @@ public partial class MainWindow
         if (MicDeviceCombo.SelectedItem is not MicDeviceItem selectedDevice)
             return;
 
-        _project.Microphone.DeviceNumber = selectedDevice.DeviceNumber;
-
         // NAudio's WaveInEvent is opened for one specific device.
         // Changing the selection while a microphone is running therefore
         // requires closing the old input and opening the newly selected one.
@@ -74,6 +72,8 @@ public partial class MainWindow
             }
             return;
         }
+
+        _project.Microphone.DeviceNumber = selectedDevice.DeviceNumber;
 
         // Only a running mic on another device is reopened; a stopped mic just remembers the new
         // number.

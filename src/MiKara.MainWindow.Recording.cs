@@ -168,7 +168,10 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            // On failure no session is kept, so a later stop event renders nothing.
+            // On failure the user's track is restored and no session is kept, so a later stop
+            // event renders nothing.
+            if (_activeRecordingSession is not null)
+                RestoreAudioSourceAfterRecording(_activeRecordingSession);
             _activeRecordingSession = null;
             ShowError("Aufnahme konnte nicht gestartet werden", ex);
         }

@@ -675,13 +675,22 @@ public sealed class TimelineGpuControl : IDisposable
     }
 
     /// <summary>
-    /// Escape clears the selection and any drag; Space is forwarded through SpacePressed, and other
-    /// keys are left unhandled.
+    /// Escape clears the selection and cancels any drag, putting the dragged lines back as they
+    /// were at drag start; Space is forwarded through SpacePressed, and other keys are left
+    /// unhandled.
     /// </summary>
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape)
         {
+            foreach (var (idx, snap) in _dragSnapshots)
+            {
+                if (idx < 0 || idx >= _project.Lines.Count) continue;
+                var line = _project.Lines[idx];
+                line.Voice = snap.Voice;
+                for (var j = 0; j < Math.Min(line.Words.Count, snap.WordTimes.Count); j++)
+                    (line.Words[j].StartMs, line.Words[j].EndMs) = snap.WordTimes[j];
+            }
             _selectedLineIndices.Clear();
             _selectionAnchorIndex = -1;
             CancelDragCapture();

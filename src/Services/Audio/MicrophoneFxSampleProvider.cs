@@ -4,8 +4,8 @@
  * with the channels interleaved, and its own write position that advances only while that effect
  * is on. Settings arrive through volatile fields from another thread and are sampled once per
  * Read. The audible wet levels, echo feedback and echo delay then glide toward those targets frame
- * by frame, while switching an effect off silences and clears it at once. Every output sample
- * passes a soft limiter.
+ * by frame, while switching an effect off silences and clears it as soon as the running block is
+ * done. Every output sample passes a soft limiter.
  */
 using NAudio.Wave;
 using System;
@@ -82,6 +82,12 @@ public sealed class MicrophoneFxSampleProvider : ISampleProvider
     private float _currentEchoFeedback;
     private double _currentEchoDelayFrames;
 
+    /// <summary>
+    /// Held by Read for a whole block and by the enable setters, so switching an effect off never
+    /// clears its line in the middle of a block.
+    /// </summary>
+    private readonly System.Threading.Lock _stateLock = new();
+
     public MicrophoneFxSampleProvider(ISampleProvider source)
     {
         _source = source;
@@ -121,6 +127,7 @@ public sealed class MicrophoneFxSampleProvider : ISampleProvider
                 return;
             }
 
+            using var scope = _stateLock.EnterScope();
             _chorusEnabled = value;
             // Switching off drops the wet level to zero and empties the line. Re-enabling
             // therefore starts from silence and fades in instead of replaying old audio.
@@ -142,6 +149,7 @@ public sealed class MicrophoneFxSampleProvider : ISampleProvider
                 return;
             }
 
+            using var scope = _stateLock.EnterScope();
             _reverbEnabled = value;
             if (!value)
             {
@@ -161,6 +169,7 @@ public sealed class MicrophoneFxSampleProvider : ISampleProvider
                 return;
             }
 
+            using var scope = _stateLock.EnterScope();
             _echoEnabled = value;
             if (!value)
             {
@@ -191,7 +200,8 @@ public sealed class MicrophoneFxSampleProvider : ISampleProvider
         }
 
         // The flags are captured once, so a whole block uses one consistent set even if they
-        // change meanwhile.
+        // change meanwhile; switching one off waits until the block is done.
+        using var scope = _stateLock.EnterScope();
         var includeDry = _includeDry;
         var chorusEnabled = _chorusEnabled;
         var reverbEnabled = _reverbEnabled;

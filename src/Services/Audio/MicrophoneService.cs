@@ -26,6 +26,10 @@ public sealed class MicrophoneService : IDisposable
     /// bytes, so the stored take never contains gain or effects.
     /// </summary>
     private WaveFileWriter? _writer;
+    /// <summary>
+    /// Guards _writer between the capture thread's writes and StopRecording on the caller's thread.
+    /// </summary>
+    private readonly object _writerLock = new();
     private BufferedWaveProvider? _monitorBuffer;
     private WaveOutEvent? _monitorOut;
     private MutableGainSampleProvider? _gain;
@@ -315,13 +319,17 @@ public sealed class MicrophoneService : IDisposable
     /// </summary>
     public void StopRecording()
     {
-        if (_writer is null)
+        lock (_writerLock)
         {
-            return;
+            if (_writer is null)
+            {
+                return;
+            }
+
+            _writer.Dispose();
+            _writer = null;
         }
 
-        _writer.Dispose();
-        _writer = null;
         if (_recordingPath is not null)
         {
             RecordingStopped?.Invoke(this, _recordingPath);
@@ -334,7 +342,11 @@ public sealed class MicrophoneService : IDisposable
     {
         // Only the recorded byte count is written; the rest of the buffer is not part of this
         // block.
-        _writer?.Write(e.Buffer, 0, e.BytesRecorded);
+        lock (_writerLock)
+        {
+            _writer?.Write(e.Buffer, 0, e.BytesRecorded);
+        }
+
         if (NeedsMonitorData)
         {
             _monitorBuffer?.AddSamples(e.Buffer, 0, e.BytesRecorded);

@@ -1,11 +1,11 @@
 /*
  * Two pass-through ISampleProvider stages that read from a wrapped source and return the same
  * count, changing or measuring the samples in place. The reverb stage mixes feedback echoes from a
- * circular delay line into the output, and its volatile enable and mix values can be set while
- * Read runs. The spectrum stage averages each interleaved frame to mono and runs a
- * Hamming-windowed 2048-point FFT each time 2048 frames have been collected. It then folds the FFT
- * bins into 64 log-spaced bands and smooths them into an array guarded by a lock, which
- * GetSpectrumSnapshot copies out.
+ * circular delay line into the output; its volatile mix value can be set while Read runs, and
+ * switching it off waits for the running block before the line is cleared. The spectrum stage
+ * averages each interleaved frame to mono and runs a Hamming-windowed 2048-point FFT each time
+ * 2048 frames have been collected. It then folds the FFT bins into 64 log-spaced bands and smooths
+ * them into an array guarded by a lock, which GetSpectrumSnapshot copies out.
  */
 using NAudio.Dsp;
 using NAudio.Wave;
@@ -19,6 +19,10 @@ public sealed class ReverbSampleProvider : ISampleProvider
     private int _write;
     private volatile bool _enabled;
     private volatile float _mix = 0.18f;
+    /// <summary>
+    /// Held by Read for a whole block and by Enabled while it clears the line.
+    /// </summary>
+    private readonly System.Threading.Lock _stateLock = new();
 
     public ReverbSampleProvider(ISampleProvider source)
     {
@@ -38,6 +42,7 @@ public sealed class ReverbSampleProvider : ISampleProvider
             {
                 return;
             }
+            using var scope = _stateLock.EnterScope();
             _enabled = value;
             if (!value)
             {
@@ -57,6 +62,7 @@ public sealed class ReverbSampleProvider : ISampleProvider
     public int Read(float[] buffer, int offset, int count)
     {
         var read = _source.Read(buffer, offset, count);
+        using var scope = _stateLock.EnterScope();
         var enabled = _enabled;
         var mix = _mix;
         // When disabled or nearly dry, nothing is written to the delay line, so the echo tail does

@@ -356,11 +356,12 @@ public static class LocalizationService
             "$1 microphone input(s) found.",
             RegexOptions.IgnoreCase);
 
-        // Runs last, on text that the table pass has already rewritten. It keeps the captured
-        // digits and allows any whitespace between the number and the word.
+        // Runs last, on text that the table pass has already rewritten, where "Zeilen" has become
+        // "lines" and so "Textzeilen" reads "Textlines". It keeps the captured digits and allows
+        // any whitespace between the number and the word.
         result = Regex.Replace(
             result,
-            "(\\d+)\\s+Textzeilen",
+            "(\\d+)\\s+Textlines",
             "$1 lyric lines",
             RegexOptions.IgnoreCase);
 
