@@ -181,9 +181,9 @@ public sealed class KaraokeGpuControl : IDisposable
         var positionMs = PositionProvider?.Invoke() ?? 0;
         // The configured background colour is brightened or dimmed; for example (16,16,34) at
         // brightness 1.5 becomes (24,24,51).
-        var background0 = ParseColor(_project.Display.BackgroundColor, Color.FromArgb(255, 16, 16, 34));
+        var configuredBackground = ParseColor(_project.Display.BackgroundColor, Color.FromArgb(255, 16, 16, 34));
         var brightness = (float)Math.Clamp(_project.Display.BackgroundBrightness, 0.35, 1.6);
-        var background = ApplyBrightness(background0, brightness);
+        var background = ApplyBrightness(configuredBackground, brightness);
         _renderer.BeginFrame(width, height, background);
 
         // Maps each animated mode to the number Gpu2DRenderer expects; Spectrum and any unlisted
@@ -479,8 +479,8 @@ public sealed class KaraokeGpuControl : IDisposable
         }
 
         var nextStart = _project.Lines[next].StartMs;
-        var vorlaufStart = nextStart - transitionDuration;
-        if (positionMs <= vorlaufStart)
+        var transitionStart = nextStart - transitionDuration;
+        if (positionMs <= transitionStart)
         {
             _displayLinePosition = activeIndex;
             return;
@@ -493,7 +493,7 @@ public sealed class KaraokeGpuControl : IDisposable
 
         // Example: the next line starts at 30000 with a 400 ms transition, so at 29800 t is 0.5
         // and the view sits halfway between the two lines.
-        var t = Clamp01((positionMs - vorlaufStart) / transitionDuration);
+        var t = Clamp01((positionMs - transitionStart) / transitionDuration);
         var pan = t * t * (3.0 - 2.0 * t);
         _displayLinePosition = activeIndex + (next - activeIndex) * pan;
     }
